@@ -1,0 +1,8 @@
+namespace BelbeNo
+{
+    public enum LinkTypeSummary : int
+    {
+        SourceDataPoint = 0,
+        AggregationType = 1,
+    }
+}
