@@ -92,6 +92,22 @@ namespace BelbeNo
             public byte[] Data;
         }
 
+        internal static class PacketIds
+        {
+            public const byte OperationSuccess = 1;
+            public const byte DataPointInfo = 19;
+            public const byte Retrieve = 26;
+            public const byte RequestBufferSize = 28;
+            public const byte OnlyFromMemory = 29;
+            public const byte ValueList = 31;
+            public const byte CustomMessageReceived = 51;
+            public const byte RequestAffectedValues = 53;
+            public const byte UserInfo = 61;
+            public const byte RetrievedFile = 71;
+            public const byte StoredFile = 73;
+            public const byte ListCachingItem = 82;
+        }
+
         public SytezoCommunication(string authKey = "", string server = "localhost", int port = 1244, bool useEncryption = true)
         {
             CurrentReadTimeoutInSeconds = ReadTimeoutInSeconds;

@@ -21,7 +21,7 @@ namespace BelbeNo
             Links = new List<SytezoLink>();
             Tags = new List<String>();
         }
-        private static Regex FormulaParseRegex = new Regex("\\+|\\*|\\-|\\^|\\%|\\~|\\/|\\|\\||\\&\\&|\\=\\=|\\!\\=|\\>\\=|\\<\\=|\\#\\d+(\\.[a-zA-Z_]+)?(\\:\\-?\\d+)?|[\\d\\.]+(\\:\\-?\\d+)?|\\(|\\)|\\>|\\<|\\!|\\?|\\:|\".+?\"|[A-Z]+", RegexOptions.Compiled);
+        private static Regex FormulaParseRegex = new Regex("\\+|\\*|\\-|\\^|\\%|\\~|\\/|\\|\\||\\&\\&|\\=\\=|\\!\\=|\\>\\=|\\<\\=|\\#\\d+(\\.[a-zA-Z_]\\w*)?(\\:\\-?\\d+)?|[\\d\\.]+(\\:\\-?\\d+)?|\\(|\\)|\\>|\\<|\\!|\\?|\\:|\".+?\"|LOG10|[A-Z]+", RegexOptions.Compiled);
         public static SytezoDataPoint CreateWithFormula(string formula, Int32 valuesPeriod = -1)
         {
             SytezoDataPoint ret = new SytezoDataPoint() { Id = 0, AggregationOperationType = OperationType.Math, ValuesPeriod = valuesPeriod };

@@ -516,7 +516,7 @@ namespace BelbeNo
 			{
 				UInt32 foundDataPointId = BitConverter.ToUInt32(rdata.Data, 0);
 				var streamingValue = SytezoDataValue.FromBytes(rdata.Data, 4);
-				result.Add(foundDataPointId, streamingValue.Moment == epoch ? null : (SytezoDataValue?)streamingValue);
+				result.Add(foundDataPointId, streamingValue.MomentRaw == 0 ? null : (SytezoDataValue?)streamingValue);
 				rdata = Communication.RetrieveNextCommand();
 			}
 			return result;
@@ -961,7 +961,7 @@ namespace BelbeNo
 			var result = Communication.RetrieveNextCommand();
 			while (result.Command == SytezoCommunication.PacketIds.ListCachingItem)
 			{
-				SytezoCaching cache;
+				SytezoCaching cache = new SytezoCaching();
 				cache.DataPointId = BitConverter.ToUInt32(result.Data, 0);
 				cache.Aggregation = (AggregationType)result.Data[4];
 				cache.Interval = BitConverter.ToUInt32(result.Data, 5);
