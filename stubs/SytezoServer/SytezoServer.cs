@@ -619,7 +619,7 @@ namespace BelbeNo.Stubs
                         {
                             point.Caching.Add(payload);
                         }
-                        Send((byte)(selection.Count > 0 ? 1 : 2));
+                        Send((byte)(Selected.Any() ? 1 : 2));
                         return;
                     case 81:
                         foreach (var point in Selected)
