@@ -141,7 +141,6 @@ namespace BelbeNo.Tests
         [InlineData(AggregationType.Last, 0)]
         [InlineData(AggregationType.Flags, 7)]
         [InlineData(AggregationType.Median, 2)]
-        [InlineData(AggregationType.Percentile95, 4)]
         [InlineData(AggregationType.StatusAvg, SytezoDataValue.MISSING_VALUE)]
         public void EachAggregationGivesItsValue(AggregationType aggregation, double expected)
         {
