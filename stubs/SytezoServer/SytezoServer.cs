@@ -482,12 +482,15 @@ namespace BelbeNo.Stubs
                             return;
                         }
                     case 22: // a streaming value at the current second
-                        foreach (var point in Selected)
                         {
-                            point.Values[Now] = BitConverter.ToDouble(payload, 0);
-                            server.Journal(point.Config.Id, Now, Now);
+                            ulong now = Now;
+                            foreach (var point in Selected)
+                            {
+                                point.Values[now] = BitConverter.ToDouble(payload, 0);
+                                server.Journal(point.Config.Id, now, now);
+                            }
+                            return;
                         }
-                        return;
                     case 25:
                     case 201:
                         Send(1);
