@@ -87,6 +87,16 @@ namespace BelbeNo.Stubs
             return filter.Split(' ', StringSplitOptions.RemoveEmptyEntries).All(a => dataPoint.Tags.Contains(a));
         }
 
+        private static SytezoDataValue ToValue(KeyValuePair<ulong, double> stored)
+        {
+            return new SytezoDataValue { MomentRaw = stored.Key, Value = stored.Value };
+        }
+
+        private static byte[] Bytes(IEnumerable<SytezoDataValue> values)
+        {
+            return values.SelectMany(a => a.GetBytes()).ToArray();
+        }
+
         private static ulong Now => (ulong)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         private void Journal(uint id, ulong from, ulong till)
@@ -134,6 +144,10 @@ namespace BelbeNo.Stubs
             return written;
         }
 
+        private static readonly Dictionary<AggregationType, double> Percentiles = new Dictionary<AggregationType, double> {
+            { AggregationType.Median, 50 }, { AggregationType.Percentile50, 50 }, { AggregationType.Percentile75, 75 },
+            { AggregationType.Percentile95, 95 }, { AggregationType.Percentile99, 99 }, { AggregationType.Percentile99_9, 99.9 } };
+
         private static double Aggregate(int aggregation, List<double> values)
         {
             switch ((AggregationType)aggregation)
@@ -156,10 +170,7 @@ namespace BelbeNo.Stubs
                 case AggregationType.Flags:
                     return values.Aggregate(0L, (a, b) => a | (long)b);
             }
-            var percentiles = new Dictionary<AggregationType, double> {
-                { AggregationType.Median, 50 }, { AggregationType.Percentile50, 50 }, { AggregationType.Percentile75, 75 },
-                { AggregationType.Percentile95, 95 }, { AggregationType.Percentile99, 99 }, { AggregationType.Percentile99_9, 99.9 } };
-            if (percentiles.TryGetValue((AggregationType)aggregation, out double percentile))
+            if (Percentiles.TryGetValue((AggregationType)aggregation, out double percentile))
             {
                 var sorted = values.OrderBy(a => a).ToList();
                 int rank = (int)Math.Ceiling(percentile / 100 * sorted.Count);
@@ -177,7 +188,7 @@ namespace BelbeNo.Stubs
             bool statusLength = aggregation == (int)AggregationType.StatusLength;
             if (interval == 0 && moments.Length == 2 && !statusLength && (flags & 32) == 0)
             {
-                return stored.Where(a => a.Key >= first && a.Key <= last).Select(a => new SytezoDataValue { MomentRaw = a.Key, Value = a.Value }).ToList();
+                return stored.Where(a => a.Key >= first && a.Key <= last).Select(ToValue).ToList();
             }
             var periods = new List<ulong[]>();
             if ((flags & 32) != 0)
@@ -378,8 +389,6 @@ namespace BelbeNo.Stubs
                 return Encoding.ASCII.GetString(payload, offset, (end < 0 ? payload.Length : end) - offset);
             }
 
-            private static byte[] Bytes(SytezoDataValue value) => value.GetBytes();
-
             private void Handle(byte command, byte[] payload)
             {
                 var points = server.points;
@@ -456,24 +465,28 @@ namespace BelbeNo.Stubs
                             var values = Enumerable.Range(0, (payload.Length - 1) / 16).Select(a => SytezoDataValue.FromBytes(payload, 1 + a * 16)).ToList();
                             int written = 0, writtenPoints = 0;
                             var bulkMethod = method == (byte)InsertMethod.BulkInsert || method == (byte)InsertMethod.BulkInsertDirect;
-                            var targets = bulkMethod && payload.Length == 1
-                                ? server.bulk.Where(a => points.ContainsKey(a.Key)).Select(a => Tuple.Create(points[a.Key], (IEnumerable<SytezoDataValue>)a.Value)).ToList()
-                                : Selected.Select(a => Tuple.Create(a, (IEnumerable<SytezoDataValue>)values)).ToList();
-                            if (bulkMethod && payload.Length == 1)
+                            if (bulkMethod && values.Count > 0) // held back until the finishing commit
+                            {
+                                foreach (var point in Selected)
+                                {
+                                    if (!server.bulk.ContainsKey(point.Config.Id))
+                                    {
+                                        server.bulk[point.Config.Id] = new List<SytezoDataValue>();
+                                    }
+                                    server.bulk[point.Config.Id].AddRange(values);
+                                }
+                                SendAffected(0, 0);
+                                return;
+                            }
+                            var targets = bulkMethod
+                                ? server.bulk.Where(a => points.ContainsKey(a.Key)).Select(a => Tuple.Create(points[a.Key], a.Value)).ToList()
+                                : Selected.Select(a => Tuple.Create(a, values)).ToList();
+                            if (bulkMethod)
                             {
                                 server.bulk.Clear();
                             }
                             foreach (var target in targets)
                             {
-                                if (bulkMethod && payload.Length > 1)
-                                {
-                                    if (!server.bulk.ContainsKey(target.Item1.Config.Id))
-                                    {
-                                        server.bulk[target.Item1.Config.Id] = new List<SytezoDataValue>();
-                                    }
-                                    server.bulk[target.Item1.Config.Id].AddRange(values);
-                                    continue;
-                                }
                                 int count = server.Write(target.Item1, method, target.Item2);
                                 written += count;
                                 writtenPoints += count > 0 ? 1 : 0;
@@ -524,7 +537,7 @@ namespace BelbeNo.Stubs
                             ulong interval = hasInterval ? BitConverter.ToUInt64(payload, 2 + moments.Length * 8) : 0;
                             foreach (var point in Selected.Where(a => command == 26 || a.Caching.Any(c => c[0] == payload[0] && BitConverter.ToUInt32(c, 1) * 60UL == interval)))
                             {
-                                Send(31, BitConverter.GetBytes(point.Config.Id), server.Retrieve(point, payload[0], payload[1], moments, interval).SelectMany(Bytes).ToArray());
+                                Send(31, BitConverter.GetBytes(point.Config.Id), Bytes(server.Retrieve(point, payload[0], payload[1], moments, interval)));
                             }
                             Send(1);
                             return;
@@ -540,7 +553,7 @@ namespace BelbeNo.Stubs
                                 {
                                     values.Insert(0, before[before.Count - 1]);
                                 }
-                                Send(31, BitConverter.GetBytes(point.Config.Id), values.SelectMany(a => Bytes(new SytezoDataValue { MomentRaw = a.Key, Value = a.Value })).ToArray());
+                                Send(31, BitConverter.GetBytes(point.Config.Id), Bytes(values.Select(ToValue)));
                             }
                             Send(1);
                             return;
@@ -550,10 +563,10 @@ namespace BelbeNo.Stubs
                             ulong moment = BitConverter.ToUInt64(payload, 0);
                             foreach (var point in Selected)
                             {
-                                var values = point.Values.Select(a => new SytezoDataValue { MomentRaw = a.Key, Value = a.Value }).ToList();
+                                var values = point.Values.Select(ToValue).ToList();
                                 var found = payload[8] == 3 ? new[] { values.FirstOrDefault(), values.LastOrDefault() }
                                     : new[] { payload[8] == 0 ? values.LastOrDefault(a => a.MomentRaw < moment) : values.FirstOrDefault(a => a.MomentRaw >= moment) };
-                                Send(31, BitConverter.GetBytes(point.Config.Id), found.SelectMany(Bytes).ToArray());
+                                Send(31, BitConverter.GetBytes(point.Config.Id), Bytes(found));
                             }
                             Send(1);
                             return;
