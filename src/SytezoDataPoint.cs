@@ -177,7 +177,7 @@ namespace BelbeNo
                         break;
                     }
                 }
-                if (isMatchingMathOperator)
+                if (isMatchingMathOperator && (i == 0 || !char.IsLetter(formula[i - 1])))
                 {
                     if (i <= 0 || formula.Substring(i - 1, 1) != "(")
                     {

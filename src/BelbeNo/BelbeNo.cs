@@ -146,6 +146,7 @@ namespace BelbeNo
 				combined[dpBytes.Length + tag.Length] = 0;
 
 				Communication.SendCommand(10, combined);
+				currentFilter = tag;
 				return this;
 			}
 		}
@@ -716,6 +717,7 @@ namespace BelbeNo
 					}
 					data.Value.RemoveRange(0, querySize);
 					Communication.SendCommand(21, OpCodes);
+					firstInsert = false;
 					if (EnableLastAffectedValuesCount)
 					{
 						var affectedCounts = CheckDataStatus(Communication.RetrieveNextCommand());

@@ -23,6 +23,7 @@ namespace BelbeNo.Tests
         [InlineData("(#1+#2)/2", "Group@0 #1.60:0@0 #2.60:0@0 GroupEnd@0 2:0@3")]
         [InlineData("SQRT(#1)-LOG10(#2)", "Group@0 Group@10 #1.60:0@0 GroupEnd@0 GroupEnd@0 Group@1 Group@18 #2.60:0@0 GroupEnd@0 GroupEnd@0")]
         [InlineData("ABS #1", "#1.60:0@21")] // a function without parentheses
+        [InlineData("ASIN(#1)+ATAN(#2)", "Group@0 Group@12 #1.60:0@0 GroupEnd@0 GroupEnd@0 Group@0 Group@13 #2.60:0@0 GroupEnd@0 GroupEnd@0")] // names that hold another name
         [InlineData("#1 >= 10 ? 1 : 0", "#1.60:0@0 Comparison@27 10:0@0 ComparisonResult@0 1:0@0 ComparisonElse@0 0:0@0")]
         [InlineData("!#3==\"text\"", "Required@0 #3.60:0@0 Comparison@24")]
         [InlineData("[900]#1", "900:0@250 #1.60:0@0")]

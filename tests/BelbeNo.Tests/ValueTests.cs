@@ -78,11 +78,13 @@ namespace BelbeNo.Tests
         {
             using var sytezo = Connect();
             uint id = NewPoint(sytezo, Unique("large"));
-            sytezo.AddValue(Enumerable.Range(0, 70000).Select(a => Value(a, a)).ToList(), id).CommitValues();
+            sytezo.AddValue(T0.AddDays(2), -1, id).CommitValues();
+            sytezo.AddValue(Enumerable.Range(0, 70000).Select(a => Value(a, a)).ToList(), id).CommitValues(InsertMethod.DeleteAllValues);
 
             Assert.Equal(70000, sytezo.LastAffectedValuesCount);
             Assert.Equal(2, sytezo.LastAffectedDataPointCount);
-            Assert.Equal(70000, sytezo.Select(id).RetrieveRawValues(T0, T0.AddDays(1))[id].Count);
+            var stored = sytezo.Select(id).RetrieveRawValues(T0, T0.AddDays(3))[id];
+            Assert.Equal(Enumerable.Range(0, 70000).Select(a => (double)a), stored.Select(a => a.Value));
         }
 
         [Fact]
