@@ -186,7 +186,10 @@ namespace BelbeNo
             }
 
 
-            // Login
+            // Login, without the held-back select command: it goes out after the login, as the next command
+            byte[] selectCommandData = SelectCommandData;
+            SelectCommandData = null;
+            lock (callBackFunctions) { callBackFunctions.Clear(); } // answers of a previous connection never come
             if (UseEncryption)
             {
                 // Send iv + verification
@@ -216,6 +219,7 @@ namespace BelbeNo
                 SendCommandInternal(0, StringToByteArray(AuthKey));
             }
             CallbackForNextCommand(a => true);
+            SelectCommandData = selectCommandData;
 
             if (PingThread is null)
             {
@@ -416,6 +420,7 @@ namespace BelbeNo
 
         private void SendCommandInternal(byte command, byte[] data, bool retry = true)
         {
+            byte[] plainData = data, plainSelectCommandData = SelectCommandData;
             if (client is null || !client.Connected)
             {
                 Connect();
@@ -464,7 +469,8 @@ namespace BelbeNo
                 client = null;
                 if (retry)
                 {
-                    SendCommandInternal(command, data, false);
+                    SelectCommandData = plainSelectCommandData;
+                    SendCommandInternal(command, plainData, false);
                 }
                 else
                 {

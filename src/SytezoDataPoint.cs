@@ -217,8 +217,8 @@ namespace BelbeNo
             foreach (var formulaChunk in formulaChunks)
             {
                 string formulaPart = ((Match)formulaChunk).Value;
-                var newLink = new SytezoLink() { From = from, Till = till, LinkPart = (UInt32)currentMathOperator, TimeShift = 0, RawValue = 1 };
-                if (formulaPart.IndexOf(":") > 0 && formulaPart != ":")
+                var newLink = new SytezoLink() { From = from, Till = till, LinkPart = (UInt32)currentMathOperator, TimeShift = 0, RawValue = isNegative ? -1 : 1 };
+                if (formulaPart.IndexOf(":") > 0 && formulaPart != ":" && !formulaPart.StartsWith("\""))
                 {
                     newLink.TimeShift = Int32.Parse(formulaPart.Substring(formulaPart.IndexOf(":") + 1));
                     formulaPart = formulaPart.Substring(0, formulaPart.IndexOf(":"));

@@ -316,16 +316,11 @@ namespace BelbeNo.Stubs
                 client.Close();
             }
 
-            // Before a login only the logins and the selects are taken
+            // Before a login only the logins are taken
             private bool Login(byte command, byte[] payload)
             {
                 lock (server.store)
                 {
-                    if (command == 20 || command == 24)
-                    {
-                        Handle(command, payload);
-                        return true;
-                    }
                     if ((command != 0 && command != 8) || payload.Length < 20 || !server.users.TryGetValue(BitConverter.ToUInt32(payload, 0), out User found))
                     {
                         return false;
@@ -340,7 +335,6 @@ namespace BelbeNo.Stubs
                         return false;
                     }
                     user = found;
-                    Select(selection);
                 }
                 Send(1);
                 return true;
