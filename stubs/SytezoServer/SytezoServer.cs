@@ -374,7 +374,7 @@ namespace BelbeNo.Stubs
 
             private void Select(IEnumerable<uint> ids)
             {
-                selection = ids.Distinct().Where(a => server.points.TryGetValue(a, out Point point) && Matches(point.Config, user?.Filter ?? "")).OrderBy(a => a).ToList();
+                selection = ids.Distinct().Where(a => server.points.TryGetValue(a, out Point point) && Matches(point.Config, user.Filter)).OrderBy(a => a).ToList();
             }
 
             private static string Text(byte[] payload, int offset)
