@@ -5,8 +5,8 @@ namespace BelbeNo
     /// </summary>
     internal enum BaseCommand : byte
     {
-        AddHistoryData = 20,
-        GetHistoryData = 24,
+        SelectDataPointIds = 20,
+        SelectFilters = 24,
         Ping = 200,
         NotUsedBackToPool = 202,
         PushedBackedToPool = 203,

@@ -403,7 +403,7 @@ namespace BelbeNo
         {
             lock (LockObject)
             {
-                if(SelectCommandData == null && (command == (byte)BaseCommand.AddHistoryData || command == (byte)BaseCommand.GetHistoryData))
+                if(SelectCommandData == null && (command == (byte)BaseCommand.SelectDataPointIds || command == (byte)BaseCommand.SelectFilters))
                 {
                     SelectCommandData = data;
                     SelectCommand = command;

@@ -169,9 +169,9 @@ namespace BelbeNo
             for (int i = 0; i < formula.Length; i++)
             {
                 bool isMatchingMathOperator = false;
-                foreach (var mathOperatorWithoutParentheses in mathOperatorsWithParentheses)
+                foreach (var mathOperatorWithParentheses in mathOperatorsWithParentheses)
                 {
-                    if (formula.Length >= mathOperatorWithoutParentheses.Length + i && formula.Substring(i, mathOperatorWithoutParentheses.Length) == mathOperatorWithoutParentheses)
+                    if (formula.Length >= mathOperatorWithParentheses.Length + i && formula.Substring(i, mathOperatorWithParentheses.Length) == mathOperatorWithParentheses)
                     {
                         isMatchingMathOperator = true;
                         break;

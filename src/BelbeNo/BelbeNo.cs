@@ -877,9 +877,9 @@ namespace BelbeNo
 			var rdata = Communication.RetrieveNextCommand();
 			position = BitConverter.ToUInt64(rdata.Data, 0);
 			List<SytezoJournalLine> records = new List<SytezoJournalLine>();
-			for (int data = 8; data < rdata.Data.Length; data += 32)
+			for (int offset = 8; offset < rdata.Data.Length; offset += 32)
 			{
-				records.Add(SytezoJournalLine.FromBytes(rdata.Data, data));
+				records.Add(SytezoJournalLine.FromBytes(rdata.Data, offset));
 			}
 			return records;
 		}
