@@ -211,7 +211,7 @@ namespace BelbeNo
                 Buffer.BlockCopy(ivToServer, 0, authenticationData, 4, 16);
                 Buffer.BlockCopy(verification, 0, authenticationData, 20, verification.Length);
 
-                SendCommandInternal(8, authenticationData);
+                SendCommandInternal((byte)EventCommand.StartUserSpecificCommandSending, authenticationData);
             }
             else
             {

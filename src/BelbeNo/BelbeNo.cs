@@ -213,7 +213,7 @@ namespace BelbeNo
 			List<byte> OpCodes = new List<byte>();
 			OpCodes.AddRange(Encoding.ASCII.GetBytes(filter));
 			OpCodes.Add(0);
-			Communication.SendCommand(24, OpCodes.ToArray());
+			Communication.SendCommand((byte)BaseCommand.SelectFilters, OpCodes.ToArray());
 			return this;
 		}
 
@@ -226,7 +226,7 @@ namespace BelbeNo
 		{
 			currentFilter = null;
 			currentDataPointIds = new uint[] { dataPointId };
-			Communication.SendCommand(20, BitConverter.GetBytes(dataPointId));
+			Communication.SendCommand((byte)BaseCommand.SelectDataPointIds, BitConverter.GetBytes(dataPointId));
 			return this;
 		}
 
@@ -245,7 +245,7 @@ namespace BelbeNo
 			}
 			currentFilter = null;
 			currentDataPointIds = dataPointIds;
-			Communication.SendCommand(20, OpCodes.ToArray());
+			Communication.SendCommand((byte)BaseCommand.SelectDataPointIds, OpCodes.ToArray());
 			return this;
 		}
 
@@ -269,7 +269,7 @@ namespace BelbeNo
 				OpCodes.AddRange(Encoding.ASCII.GetBytes(tag));
 				OpCodes.Add(0);
 			}
-			Communication.SendCommand(24, OpCodes.ToArray());
+			Communication.SendCommand((byte)BaseCommand.SelectFilters, OpCodes.ToArray());
 			return this;
 		}
 
@@ -367,7 +367,7 @@ namespace BelbeNo
 				Dictionary<double, TimeSpan> currentData = new Dictionary<double, TimeSpan>();
 				foreach (SytezoDataValue dp in row.Value)
 				{
-					if (dp.Value == -9.9999991337004e+06)
+					if (dp.Value == SytezoDataValue.END_OF_PERIOD_VALUE)
 					{
 						rowData.Add(currentData);
 						currentData = new Dictionary<double, TimeSpan>();
