@@ -134,7 +134,7 @@ namespace BelbeNo
                     {
                         string key = keys.First().Key;
                         DateTime value = keys.First().Value;
-                        if ((value).AddMinutes(1) > DateTime.UtcNow)
+                        if (value.AddMinutes(1) > DateTime.UtcNow)
                         {
                             client = Clients[key];
                             stream = Streams[key];
@@ -501,7 +501,7 @@ namespace BelbeNo
                                 CurrentReadTimeoutInSeconds = 5;
                                 SendCommand((byte)BaseCommand.NotUsedBackToPool, new byte[0], false);
                                 CommandData returnData = RetrieveNextCommand();
-                                if (returnData.Command == (byte)BaseCommand.PushedBackedToPool && returnData.Data.Length > 0 && returnData.Data[0] == (byte)0x00)
+                                if (returnData.Command == (byte)BaseCommand.PushedBackedToPool && returnData.Data.Length > 0 && returnData.Data[0] == 0x00)
                                 {
                                     CurrentReadTimeoutInSeconds = ReadTimeoutInSeconds;
                                     InUse = false;

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 
 namespace BelbeNo
 {
@@ -28,7 +27,7 @@ namespace BelbeNo
             Byte[] retVal = new Byte[16];
             Buffer.BlockCopy(BitConverter.GetBytes(MomentRaw), 0, retVal, 0, 8);
             Buffer.BlockCopy(BitConverter.GetBytes(Value), 0, retVal, 8, 8);
-            return retVal.ToArray();
+            return retVal;
         }
 
         public static SytezoDataValue FromBytes(Byte[] bytes, int offset = 0)

@@ -402,19 +402,19 @@ namespace BelbeNo
 			OpCodes.Add((byte)(interval == 0 ? 0 : 1)); // Add interval type
 			if (MissingValueHandling == MissingValueHandling.Remove)
 			{
-				OpCodes[1] += (byte)128;
+				OpCodes[1] += 128;
 			}
 			else if (MissingValueHandling == MissingValueHandling.Include)
 			{
-				OpCodes[1] += (byte)64;
+				OpCodes[1] += 64;
 			}
 			else if (MissingValueHandling == MissingValueHandling.RemoveMissingAndZeroes)
 			{
-				OpCodes[1] += (byte)16;
+				OpCodes[1] += 16;
 			}
 			if (combine)
 			{
-				OpCodes[1] += (byte)32;
+				OpCodes[1] += 32;
 			}
 			foreach (DateTime moment in moments)
 			{
@@ -425,8 +425,8 @@ namespace BelbeNo
 			{
 				OpCodes.AddRange(BitConverter.GetBytes(interval));
 			}
-			Communication.SendCommand(retrieveOnlyFromCache ? (byte)SytezoCommunication.PacketIds.OnlyFromMemory :
-				(byte)SytezoCommunication.PacketIds.Retrieve, OpCodes.ToArray());
+			Communication.SendCommand(retrieveOnlyFromCache ? SytezoCommunication.PacketIds.OnlyFromMemory :
+				SytezoCommunication.PacketIds.Retrieve, OpCodes.ToArray());
 			Dictionary<uint, List<SytezoDataValue>> result = new Dictionary<uint, List<SytezoDataValue>>();
 			var rdata = Communication.RetrieveNextCommand();
 			while (rdata.Command == SytezoCommunication.PacketIds.ValueList)
@@ -456,7 +456,7 @@ namespace BelbeNo
 			Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToUInt64((from - epoch).TotalSeconds)), 0, OpCodes, 0, 8);
 			Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToUInt64((till - epoch).TotalSeconds)), 0, OpCodes, 8, 8);
 			OpCodes[16] = (byte)(expand ? 1 : 0);
-			Communication.SendCommand(30, OpCodes.ToArray());
+			Communication.SendCommand(30, OpCodes);
 
 			Dictionary<uint, List<SytezoDataValue>> result = new Dictionary<uint, List<SytezoDataValue>>();
 
@@ -509,7 +509,7 @@ namespace BelbeNo
 			byte[] OpCodes = new byte[9];
 			Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToUInt64((moment - epoch).TotalSeconds)), 0, OpCodes, 0, 8);
 			OpCodes[8] = (byte)(before ? 0 : 1);
-			Communication.SendCommand(34, OpCodes.ToArray());
+			Communication.SendCommand(34, OpCodes);
 			Dictionary<uint, SytezoDataValue?> result = new Dictionary<uint, SytezoDataValue?>();
 
 			var rdata = Communication.RetrieveNextCommand();
@@ -532,7 +532,7 @@ namespace BelbeNo
 			byte[] OpCodes = new byte[9];
 			Buffer.BlockCopy(BitConverter.GetBytes(0UL), 0, OpCodes, 0, 8);
 			OpCodes[8] = 3;
-			Communication.SendCommand(34, OpCodes.ToArray());
+			Communication.SendCommand(34, OpCodes);
 			Dictionary<uint, SytezoDataValue[]> result = new Dictionary<uint, SytezoDataValue[]>();
 
 			var rdata = Communication.RetrieveNextCommand();
@@ -650,7 +650,7 @@ namespace BelbeNo
 			byte[] OpCodes = new byte[16];
 			Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToUInt64((from - epoch).TotalSeconds)), 0, OpCodes, 0, 8);
 			Buffer.BlockCopy(BitConverter.GetBytes(Convert.ToUInt64((till - epoch).TotalSeconds)), 0, OpCodes, 8, 8);
-			Communication.SendCommand(27, OpCodes.ToArray());
+			Communication.SendCommand(27, OpCodes);
 			if (EnableLastAffectedValuesCount)
 			{
 				var affectedCounts = CheckDataStatus(Communication.RetrieveNextCommand());
@@ -705,7 +705,7 @@ namespace BelbeNo
 				{
 					int querySize = data.Value.Count > maxQuerySize ? maxQuerySize : data.Value.Count;
 					byte[] OpCodes = new byte[1 + (querySize * 16)];
-					OpCodes[0] = (byte)((byte)insertMethod);
+					OpCodes[0] = (byte)insertMethod;
 					if (!firstInsert && insertMethod == InsertMethod.DeleteAllValues)
 					{
 						// don't delete values when multiple queries, delete only first
@@ -958,8 +958,7 @@ namespace BelbeNo
 		public List<SytezoCaching> RetrieveCaching()
 		{
 			var retval = new List<SytezoCaching>();
-			List<byte> OpCodes = new List<byte>();
-			Communication.SendCommand(81, OpCodes.ToArray());
+			Communication.SendCommand(81, new byte[0]);
 			var result = Communication.RetrieveNextCommand();
 			while (result.Command == SytezoCommunication.PacketIds.ListCachingItem)
 			{
