@@ -387,7 +387,7 @@ namespace BelbeNo
 		/// <param name="moments">Array of moments. If array length is exactly two, and interval is not specified, all values beween the moments will be retrieved.
 		/// If length is higher than two, only values for the specified times will be retrieved (if available).</param>
 		/// <param name="aggregation">Selected aggregation method for the retrieved values</param>
-		/// <param name="interval">Interval of the data»</param>
+		/// <param name="interval">Interval of the data</param>
 		/// <param name="combine">If interval is set, retrieved values will be combined (for example one value for entire month)</param>
 		/// <param name="retrieveOnlyFromCache">Retrieve answer only from cache</param>
 		/// <returns>A dictionary with Data point ID as key, and list of data values as value</returns>
